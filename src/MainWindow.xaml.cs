@@ -175,14 +175,13 @@ namespace Accm
         {
             while(true) {
                 // Each accepted connection gets its own receive loop. When clientSocket already
-                // holds a connection, the old one is closed and clientSocket is left null instead
-                // of being set to the new one.
+                // holds a connection, the old one is closed and clientSocket is set to the new one.
                 TcpClient tcp = await listenSocket.AcceptTcpClientAsync();
                 if(clientSocket != null) {
                     if(clientSocket != tcp) {
                         CtrlBase.Log("TCP接続が使用されています．新しい接続に変更します");
                         clientSocket.Close();
-                        clientSocket = null;
+                        clientSocket = tcp;
                     }
                 }
                 else clientSocket = tcp;
@@ -243,10 +242,8 @@ namespace Accm
                 if(preOffs == 0) {
                     while(n < dataSize && data[n] != VT) n++;
                     if(n >= dataSize) return;
+                    n++;	// step over VT
                 }
-                // When continuing a frame, this also skips the first byte of the new buffer, on
-                // the assumption that it is not payload.
-                n++;	// step over VT
                 while(n < dataSize && data[n] != FS) {
                     // Bytes beyond the 64000-byte buffer are dropped, but the scan still runs to
                     // FS so that the frame is discarded as a whole.
