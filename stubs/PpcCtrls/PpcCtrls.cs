@@ -71,7 +71,7 @@ namespace PpcCtrls
     // value = Mantissa x 10^Exponent
     public class PpcFloat
     {
-        const long NaN = 0x7FFFFF;
+        const long NaNMantissa = 0x7FFFFF;
         public long Mantissa { get; }
         public int Exponent { get; }
 
@@ -79,7 +79,7 @@ namespace PpcCtrls
         {
             // NaN, infinities and values beyond int range are sent as NaN.
             if(!(Math.Abs(value) <= int.MaxValue)) {
-                Mantissa = NaN;
+                Mantissa = NaNMantissa;
                 return;
             }
             decimal d = (decimal)value;
