@@ -1,6 +1,7 @@
-// Stand-in for the host charting program's control library, which can't be had here. It holds only the members that src/MainWindow.xaml.cs calls. Where the
-// real library would talk to the host program, this one writes what it would hand on to the
-// log file (PpcCtrls.log beside the exe) instead.
+// Stand-in for the host charting program's control library, which can't be had here. It
+// holds only the members that src/MainWindow.xaml.cs calls. Where the real library would talk
+// to the host program, this one writes what it would hand on to the log file (PpcCtrls.log
+// beside the exe) instead.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
