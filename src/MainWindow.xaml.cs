@@ -44,6 +44,7 @@ namespace Accm
 
         byte[] recvData = new byte[64000];
         int preOffs = 0;
+        bool inFrame = false;
         bool recvOverflow = false;
         public MainWindow()
         {
@@ -130,7 +131,7 @@ namespace Accm
                 wpc.SetTimer(2000);
             }
 
-            wpc.InitStatBar(SSbar, new string[] {	ipaHost.ToString() + "|自分のIP",
+            wpc.InitStatBar(SSbar, new string[] {	ipaHost?.ToString() + "|自分のIP",
 				MonitorIP   + "|接続先",
 				ListenPort.ToString() + "|ポート番号" } );
         }
@@ -198,15 +199,28 @@ namespace Accm
             MemoryStream ms = new MemoryStream();
             //クライアントから送られたデータを受信する
             do {
-                int resSize = await ns.ReadAsync(recv, 0, recv.Length);
+                int resSize;
+                // A reset or closed connection makes the read throw: the error is logged and this
+                // connection is closed.
+                try {
+                    resSize = await ns.ReadAsync(recv, 0, recv.Length);
+                }
+                catch(Exception e) {
+                    CtrlBase.Log(e.Message);
+                    tcp.Close();
+                    ms.Close();
+                    return;
+                }
                 // A zero-byte read means the peer closed the connection. The loop ends here, and
-                // the shared clientSocket is closed along with it.
+                // clientSocket is cleared only when it is this connection.
                 if(resSize == 0) {
                     MessageBox.Show("クラアントから接続が切断されました", "接続終了", MessageBoxButton.OK, MessageBoxImage.Information);
                     tcp.Close();
                     ms.Close();
-                    clientSocket?.Close();
-                    clientSocket = null;
+                    if(clientSocket == tcp) {
+                        clientSocket?.Close();
+                        clientSocket = null;
+                    }
                     return;
                 }
                 ms.Write(recv, 0, resSize);
@@ -235,14 +249,15 @@ namespace Accm
                 }
             }
             n = 0;
-            // A frame may be split across calls: preOffs is nonzero when the previous buffer ended
+            // A frame may be split across calls: inFrame is set when the previous buffer ended
             // inside a frame, so the scan for VT is skipped and bytes are appended to what
             // recvData already holds.
             do {
-                if(preOffs == 0) {
+                if(!inFrame) {
                     while(n < dataSize && data[n] != VT) n++;
                     if(n >= dataSize) return;
                     n++;	// step over VT
+                    inFrame = true;
                 }
                 while(n < dataSize && data[n] != FS) {
                     // Bytes beyond the 64000-byte buffer are dropped, but the scan still runs to
@@ -255,23 +270,22 @@ namespace Accm
                 // the next call continues it.
                 if(n >= dataSize) return;
                 n++;    // step over FS
-                // The state is reset only when a byte follows FS. If FS is the last byte, preOffs
-                // stays set and the next call treats its data as a continuation of this frame.
-                if(n < dataSize) {
-                    if(recvOverflow) {
-                        CtrlBase.Log("受信データがバッファサイズを超えたため破棄しました");
-                    }
-                    else if(data[n] == CR) {
-                        // The payload is decoded from recvData only up to preOffs, so bytes left
-                        // over from an earlier, longer frame are never read.
-                        SetRecvData(Encoding.UTF8.GetString(recvData, 0, preOffs));
-                    }
-                    else CtrlBase.Log("最後のデータが CRで終わっていません");
-                    // The state is cleared whether or not the frame was accepted, so the next
-                    // frame starts empty.
-                    preOffs = 0;
-                    recvOverflow = false;
+                // If FS is the last byte, its CR comes in the next buffer: the frame is complete,
+                // and the next call's scan for VT skips that CR.
+                if(recvOverflow) {
+                    CtrlBase.Log("受信データがバッファサイズを超えたため破棄しました");
                 }
+                else if(n >= dataSize || data[n] == CR) {
+                    // The payload is decoded from recvData only up to preOffs, so bytes left
+                    // over from an earlier, longer frame are never read.
+                    SetRecvData(Encoding.UTF8.GetString(recvData, 0, preOffs));
+                }
+                else CtrlBase.Log("最後のデータが CRで終わっていません");
+                // The state is cleared whether or not the frame was accepted, so the next
+                // frame starts empty.
+                preOffs = 0;
+                inFrame = false;
+                recvOverflow = false;
                 n++;    // step over CR
             } while(n < dataSize);
         }
