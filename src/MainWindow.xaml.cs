@@ -154,9 +154,9 @@ namespace Accm
             if(e.Data.GetDataPresent(typeof(System.String)))
                 data = Encoding.ASCII.GetBytes((System.String)e.Data.GetData(typeof(System.String)));
             else if(e.Data.GetDataPresent(DataFormats.FileDrop)) {
-                System.String[] data2 = (System.String[])e.Data.GetData(DataFormats.FileDrop, false);
-                if(data2.Length > 1) MessageBox.Show("最初のファイル以外は無視されます", "複数ファイル", MessageBoxButton.OK, MessageBoxImage.Information);
-                data = File.ReadAllBytes(data2[0]);
+                System.String[] fileNames = (System.String[])e.Data.GetData(DataFormats.FileDrop, false);
+                if(fileNames.Length > 1) MessageBox.Show("最初のファイル以外は無視されます", "複数ファイル", MessageBoxButton.OK, MessageBoxImage.Information);
+                data = File.ReadAllBytes(fileNames[0]);
             }
             else return;
             ParseRecvData(data);
@@ -225,11 +225,11 @@ namespace Accm
                 }
                 ms.Write(recv, 0, resSize);
             } while(ns.DataAvailable);
-            byte[] recvData = ms.ToArray();
+            byte[] received = ms.ToArray();
             ms.Close();
             ms.Dispose();
 
-            if(recvData.Length > 0) ParseRecvData(recvData);
+            if(received.Length > 0) ParseRecvData(received);
 
             // Starts the next receive without awaiting it. Each burst is handled in its own
             // continuation.
