@@ -217,10 +217,7 @@ namespace Accm
                     MessageBox.Show("クラアントから接続が切断されました", "接続終了", MessageBoxButton.OK, MessageBoxImage.Information);
                     tcp.Close();
                     ms.Close();
-                    if(clientSocket == tcp) {
-                        clientSocket?.Close();
-                        clientSocket = null;
-                    }
+                    if(clientSocket == tcp) clientSocket = null;
                     return;
                 }
                 ms.Write(recv, 0, resSize);
